@@ -1,0 +1,7 @@
+namespace Renlerio.MSCrm.Core.Sdk.CrmPreview.WebApi
+{
+    public abstract class XrmExecutionOptions<TContent> : XrmExecutionOptions
+    {
+        protected internal TContent Content { get; set; }
+    }
+}
