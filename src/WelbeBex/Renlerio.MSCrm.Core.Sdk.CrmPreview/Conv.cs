@@ -137,6 +137,18 @@ namespace Renlerio.MSCrm.Core.Sdk.CrmPreview {
             return crmResp;
         }
 
+        public static CrmResponse ToCrmResponse(this Microsoft.Xrm.Sdk.Messages.ExecuteMultipleResponse src)
+        {
+            CrmResponse crmResp = null;
+
+            if (src != null)
+            {
+                crmResp = new CrmResponse(src.ResponseName);
+                crmResp.InternalSet("Responses", src.Responses.Select(item => new CrmExecuteMultipleResponseItem(item.RequestIndex, item.Response?.ToCrmResponse())).ToList());
+            }
+            return crmResp;
+        }
+
         private static Microsoft.Xrm.Sdk.Query.QueryExpression toQueryExpression(CrmQueryExpression src) {
             Microsoft.Xrm.Sdk.Query.QueryExpression qe = new Microsoft.Xrm.Sdk.Query.QueryExpression(src.EntityName) {
                 ColumnSet = convColumnSet(src.ColumnSet),

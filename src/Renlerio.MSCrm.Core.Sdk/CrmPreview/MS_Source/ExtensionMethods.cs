@@ -81,7 +81,7 @@ namespace Renlerio.MSCrm.Core.Sdk.CrmPreview
     }
 
     public static CrmProperty FromProp(
-      KeyValuePair<string, object> kvp,
+      this KeyValuePair<string, object> kvp,
       FormattedValueCollection formattedValues)
     {
       var name = kvp.Key;
