@@ -6,7 +6,7 @@ using System.Text;
 namespace Renlerio.MSCrm.Core
 {
     /// <summary>The logical name of a CRM entity, with its Web API entity set name.</summary>
-    public sealed class CrmName : IEquatable<CrmName>
+    public sealed class CrmName
     {
         public static readonly CrmName systemuser = new CrmName("systemuser");
         public static readonly CrmName usersettings = new CrmName("usersettings");
@@ -35,12 +35,6 @@ namespace Renlerio.MSCrm.Core
         }
 
         public static implicit operator string(CrmName name) => name?.Value;
-
-        public bool Equals(CrmName other) => other != null && string.Equals(Value, other.Value, StringComparison.OrdinalIgnoreCase);
-
-        public override bool Equals(object obj) => Equals(obj as CrmName);
-
-        public override int GetHashCode() => (Value ?? "").ToLowerInvariant().GetHashCode();
 
         public override string ToString() => Value;
     }

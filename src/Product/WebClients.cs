@@ -97,12 +97,6 @@ namespace Renlerio.MPC.Common.Network.WebClients
         protected TaskCompletionSource<TResult> PlanCompletion { get; } = new TaskCompletionSource<TResult>(TaskCreationOptions.RunContinuationsAsynchronously);
         public Task<TResult> Completion => PlanCompletion.Task;
 
-        /// <summary>Completes the plan with the response's JSON body.</summary>
-        public override async Task HandleResponseAsync(HttpResponseMessage response)
-        {
-            PlanCompletion.TrySetResult(JsonConvert.DeserializeObject<TResult>(await response.Content.ReadAsStringAsync()));
-        }
-
         internal override void Fail(Exception exception) => PlanCompletion.TrySetException(exception);
     }
 

@@ -937,7 +937,7 @@ namespace Renlerio.MSCrm.Core.Sdk.CrmPreview
             }
         }
 
-        private static string getFaultStack(FaultException<OrganizationServiceFault> er) => getFaultStack(er.Detail.InnerFault);
+        private static string getFaultStack(FaultException<OrganizationServiceFault> er) => getFaultStack(er.Detail);
 
         private static string getFaultStack(OrganizationServiceFault fault)
         {
