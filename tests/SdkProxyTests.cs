@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Security.Principal;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Messages;
 using Microsoft.Xrm.Sdk.Query;
@@ -313,28 +315,61 @@ namespace Renlerio.MSCrm.Core.Sdk.CrmPreview.Tests
             Assert.Same(LicenseInfo.Unlicensed, proxy.Helper.GetLicense());
         }
 
-        [Fact]
-        public void ExecuteMultipleAndTransactionResponsesKeepTheirRequestIndexes()
+        static CrmRequest CrmCreate(CrmEntity target)
         {
-            var id = Guid.NewGuid();
-            var created = new OrganizationResponse { ResponseName = "Create", ["id"] = id };
-            var multiple = new ExecuteMultipleResponse();
-            multiple.Results["Responses"] = new ExecuteMultipleResponseItemCollection
-            {
-                new ExecuteMultipleResponseItem { RequestIndex = 0, Response = created },
-                new ExecuteMultipleResponseItem { RequestIndex = 2, Fault = new OrganizationServiceFault { Message = "failed" } }
-            };
-            var transaction = new ExecuteTransactionResponse();
-            transaction.Results["Responses"] = new OrganizationResponseCollection { new OrganizationResponse { ResponseName = "Update" }, created };
+            var request = new CrmRequest("Create");
+            request.InternalSet("Target", target);
+            return request;
+        }
 
-            var items = Conv.ToCrmResponse(multiple).Get<System.Collections.Generic.List<CrmExecuteMultipleResponseItem>>("Responses");
-            Assert.Equal(new[] { 0, 2 }, items.Select(i => i.RequestIndex));
-            Assert.Equal(("Create", id), (items[0].Response.ResponseName, items[0].Response.Get<Guid>("id")));
-            Assert.Null(items[1].Response);
+        [Fact]
+        public void ExecuteMultipleGivesEachCreatedTargetItsIdEvenPastAFailedRequest()
+        {
+            var first = NewAccount(Unique("multi"));
+            var second = NewAccount(Unique("multi"));
+            var response = proxy.ExecuteMultiple(new object[] { CrmCreate(first), CrmCreate(second) }, null);
 
-            var steps = Conv.ToCrmResponse(transaction).Get<System.Collections.Generic.List<CrmExecuteTransactionResponseItem>>("Responses");
-            Assert.Equal(new[] { (0, "Update"), (1, "Create") }, steps.Select(s => (s.RequestIndex, s.Response.ResponseName)));
-            Assert.Equal(id, steps[1].Response.Get<Guid>("id"));
+            Assert.Equal(new[] { 0, 1 }, response.Get<List<CrmExecuteMultipleResponseItem>>("Responses").Select(i => i.RequestIndex));
+            Assert.Equal(first.GetString("name"), proxy.Retrieve(Account, first.Id, null).GetString("name"));
+            Assert.Equal(second.GetString("name"), proxy.Retrieve(Account, second.Id, null).GetString("name"));
+
+            // the failed request has no response, so the create's response carries index 1, not 0
+            var missing = new CrmRequest("Update");
+            missing.InternalSet("Target", new CrmEntity(Account, Guid.NewGuid()));
+            var after = NewAccount(Unique("multi"));
+            var items = proxy.ExecuteMultiple(new object[] { missing, CrmCreate(after) }, new CrmExecuteMultipleSettings { ContinueOnError = true })
+                .Get<List<CrmExecuteMultipleResponseItem>>("Responses");
+
+            Assert.Equal(new[] { (0, (string)null), (1, "Create") }, items.Select(i => (i.RequestIndex, i.Response?.ResponseName)));
+            Assert.Equal(after.Id, items[1].Response.Get<Guid>("id"));
+            Assert.NotNull(proxy.Retrieve(Account, after.Id, null));
+        }
+
+        [Fact]
+        public void ExecuteTransactionGivesNativeTargetsTheirIdsAndFailsAsAWhole()
+        {
+            var first = new Entity("account") { ["name"] = Unique("tx") };
+            var second = new Entity("account") { ["name"] = Unique("tx") };
+            proxy.ExecuteTransaction(new object[] { new OrganizationRequest("Create") { ["Target"] = first }, new OrganizationRequest("Create") { ["Target"] = second } });
+
+            Assert.NotEqual(first.Id, second.Id);
+            Assert.Equal(first["name"], proxy.Retrieve(Account, first.Id, null).GetString("name"));
+            Assert.Equal(second["name"], proxy.Retrieve(Account, second.Id, null).GetString("name"));
+
+            var failing = new OrganizationRequest("Delete") { ["Target"] = new EntityReference("account", Guid.NewGuid()) };
+            var ex = Assert.Throws<CrmException>(() => proxy.ExecuteTransaction(new object[] { new OrganizationRequest("Create") { ["Target"] = new Entity("account") }, failing }));
+            Assert.Contains("Does Not Exist", ex.Message);
+        }
+
+        [Fact]
+        public void LookupUserModeFindsTheSystemUserOfTheCurrentAccount()
+        {
+            Assert.Throws<Exception>(() => new CrmServiceProxyImpl(fixture.Identifier, null, new LookupUserMode()));
+
+            var user = new Entity("systemuser") { ["fullname"] = "Current Account", ["domainname"] = WindowsIdentity.GetCurrent().Name };
+            var userId = proxy.SaveNative(user);
+
+            Assert.Equal(userId, ((ICrmServiceProxy)new CrmServiceProxyImpl(fixture.Identifier, null, new LookupUserMode())).UserId);
         }
     }
 }

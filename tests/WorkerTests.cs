@@ -165,5 +165,25 @@ namespace Renlerio.MSCrm.Core.Sdk.CrmPreview.Tests
             Assert.Equal(7, settings.RetrieveSetting(proxy, word, 7));
             Assert.Equal(7, settings.RetrieveSetting(proxy, Unique(), 7));
         }
+
+        [Fact]
+        public void SystemUserWorkerAddsAndRemovesASecurityRole()
+        {
+            ISystemUserWorker users = new SystemUserWorkerImpl();
+            var role = new CrmEntity(new CrmName("role"));
+            role.SetString("name", Unique());
+            var roleId = proxy.Save(role);
+            // the user is handed in without role information, so the worker reads it itself
+            var user = proxy.Helper.WhoAmI(proxy.UserId);
+
+            users.AssociateUserWithSecurityRole(proxy, user, roleId);
+            Assert.True(proxy.Helper.WhoAmI(proxy.UserId, CrmWhoAmIFlags.Roles).HasRole(roleId));
+
+            users.DisassociateUserFromSecurityRole(proxy, user, roleId);
+            Assert.False(proxy.Helper.WhoAmI(proxy.UserId, CrmWhoAmIFlags.Roles).HasRole(roleId));
+
+            Assert.Throws<ArgumentNullException>(() => users.AssociateUserWithSecurityRole(proxy, null, roleId));
+            Assert.Throws<ArgumentNullException>(() => users.DisassociateUserFromSecurityRole(proxy, null, roleId));
+        }
     }
 }

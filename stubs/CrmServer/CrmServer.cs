@@ -13,6 +13,7 @@ using System.Text;
 using System.Threading;
 using System.Xml;
 using Microsoft.Xrm.Sdk;
+using Microsoft.Xrm.Sdk.Messages;
 using Microsoft.Xrm.Sdk.Query;
 
 namespace CrmStandIn;
@@ -157,7 +158,8 @@ sealed class OrgService : IOrganizationService
 	public OrganizationResponse Execute(OrganizationRequest request) => Run(() =>
 	{
 		var n = request.RequestName; var p = request.Parameters;
-		var r = new OrganizationResponse { ResponseName = n };
+		OrganizationResponse r = n switch { "ExecuteMultiple" => new ExecuteMultipleResponse(), "ExecuteTransaction" => new ExecuteTransactionResponse(), _ => new() };
+		r.ResponseName = n;
 		switch (n)
 		{
 			case "Create": r.Results["id"] = Create((Entity)p["Target"]); break;
@@ -170,6 +172,21 @@ sealed class OrgService : IOrganizationService
 				r.Results["UserId"] = srv.UserId; r.Results["BusinessUnitId"] = srv.BusinessUnitId; r.Results["OrganizationId"] = srv.OrganizationId;
 				break;
 			case "ExecuteFetch": r.Results["FetchXmlResult"] = Query.ResultSet(new Query(S).Run(new FetchExpression((string)p["FetchXml"]))); break;
+			case "ExecuteMultiple":
+				var all = (OrganizationRequestCollection)p["Requests"]; var set = (ExecuteMultipleSettings)p["Settings"];
+				var items = new ExecuteMultipleResponseItemCollection();
+				for (var i = 0; i < all.Count; i++)
+				{
+					try { var one = Execute(all[i]); if (set.ReturnResponses) items.Add(new ExecuteMultipleResponseItem { RequestIndex = i, Response = one }); }
+					catch (FaultException<OrganizationServiceFault> f) { items.Add(new ExecuteMultipleResponseItem { RequestIndex = i, Fault = f.Detail }); if (!set.ContinueOnError) break; }
+				}
+				r.Results["Responses"] = items; r.Results["IsFaulted"] = items.Any(x => x.Fault != null);
+				break;
+			case "ExecuteTransaction":
+				var done = new OrganizationResponseCollection();
+				S.Atomic(() => { foreach (var q in (OrganizationRequestCollection)p["Requests"]) done.Add(Execute(q)); return 0; });
+				r.Results["Responses"] = done;
+				break;
 			case "RetrieveLicenseInfo": throw Store.Fault(-2147220970, "The CRM stand-in is no licence server: RetrieveLicenseInfo is refused");
 			default: throw Store.Fault(-2147220970, "The CRM stand-in does not serve the message " + n);
 		}

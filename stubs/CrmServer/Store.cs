@@ -61,6 +61,17 @@ sealed class Store
 		}
 	}
 
+	// Runs f as one transaction: on failure every record is put back as it was.
+	public T Atomic<T>(Func<T> f)
+	{
+		lock (Lock)
+		{
+			var saved = all.ToDictionary(d => d.Key, d => d.Value.ToDictionary(x => x.Key, x => new Rec { Name = x.Value.Name, Id = x.Value.Id, Seq = x.Value.Seq, A = new(x.Value.A, StringComparer.OrdinalIgnoreCase) }));
+			try { return f(); }
+			catch { all.Clear(); foreach (var d in saved) all[d.Key] = d.Value; throw; }
+		}
+	}
+
 	public void Delete(string name, Guid id) { lock (Lock) all[Need(name, id).Name].Remove(id); }
 
 	public void Associate(EntityReference t, Relationship rel, EntityReferenceCollection others, bool add, Guid caller)
