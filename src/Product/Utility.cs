@@ -195,7 +195,6 @@ namespace Renlerio.Common.Configuration.Settings
     public static class DiagnosticsLevel
     {
         public const int None = 0;
-        public const int Basic = 1;
         public const int Detail = 2;
     }
 
