@@ -56,6 +56,17 @@ namespace Renlerio.MSCrm.Core.Sdk.CrmPreview.Tests
         }
 
         [Fact]
+        public void NullValuesStayNull()
+        {
+            var read = new Entity("account", Guid.NewGuid()) { ["name"] = null, ["c.fullname"] = new AliasedValue("contact", "fullname", null) }.ToCrmEntity();
+            Assert.Equal(new object[] { null, null }, read.EnumProperties().Select(p => p.Value));
+
+            var money = new[] { new CrmProperty("revenue", CrmPropType.Money, null, typeof(Money)) };
+            var written = CrmEntity.CreateReadOnly(new CrmName("account"), Guid.NewGuid(), money).MakeWritable(p => p.GetTargetPropType());
+            Assert.Null(written.ToEntity()["revenue"]);
+        }
+
+        [Fact]
         public void QueryExpressionConvertsWithFiltersLinksAndOrders()
         {
             var criteria = new CrmFilterExpression(LogicalOperator.Or);

@@ -85,13 +85,16 @@ namespace Renlerio.MSCrm.Core.Sdk.CrmPreview.Tests
             var readOnly = proxy.Retrieve(Account, id, null);
             Assert.Throws<ArgumentException>(() => proxy.Save(readOnly));
 
-            // a value the client cannot send: BestEffort's empty record is created, the update fails, the record is deleted again
-            var bad = CrmEntity.CreateReadOnly(Account, Guid.Empty,
-                    new[] { new CrmProperty("name", CrmPropType.String, new CrmEntityIdentifier(Account, Guid.NewGuid()), typeof(string)) })
-                .MakeWritable(_ => CrmPropType.CrmString);
-            Assert.ThrowsAny<Exception>(() => WithModel(ConsistencyModel.BestEffort, () => proxy.Save(bad)));
-            Assert.NotEqual(Guid.Empty, bad.Id);
-            Assert.Null(proxy.Retrieve(Account, bad.Id, null));
+            // the server refuses BestEffort's update (a lookup given as text): each retry's empty record is deleted again,
+            // the entity stays new, and the last attempt fails with the server's own fault
+            int Accounts() => proxy.Query(new CrmQueryExpression("account") { ColumnSet = new CrmColumnSet("accountid") }).Length;
+            var before = Accounts();
+            var bad = NewAccount(name);
+            bad.SetString("ownerid", "nobody");
+            var ex = Assert.Throws<CrmException>(() => WithModel(ConsistencyModel.BestEffort, () => proxy.Save(bad)));
+            Assert.Contains("Incorrect attribute value type", ex.Message);
+            Assert.True(bad.IsNew);
+            Assert.Equal(before, Accounts());
         }
 
         [Fact]

@@ -88,6 +88,13 @@ namespace Renlerio.MSCrm.Core.Sdk.CrmPreview.Tests
             Assert.Equal(id, await api.SaveAsync(Named(renamed, id)));
             Assert.Equal(renamed, NameOf(id));
 
+            // user settings: their entity set is not named by the plural rule
+            var symbol = Unique();
+            var settings = new CrmEntity(CrmName.usersettings, fixture.Server.UserId);
+            settings.SetString("currencysymbol", symbol);
+            await api.SaveAsync(settings);
+            Assert.Equal(symbol, sdk.Retrieve(CrmName.usersettings, fixture.Server.UserId, new[] { "currencysymbol" }).GetString("currencysymbol"));
+
             // an update of a missing record: Eventual refuses it (If-Match: * → 404), Strong upserts it
             var missing = Guid.NewGuid();
             if (model == ConsistencyModel.Eventual)
@@ -120,6 +127,15 @@ namespace Renlerio.MSCrm.Core.Sdk.CrmPreview.Tests
             await WithModel(ConsistencyModel.Eventual, async () =>
                 Assert.Equal(id, await api.SaveNativeAsync(new Entity("account", id) { ["name"] = renamed })));
             Assert.Equal(renamed, NameOf(id));
+
+            // a new native entity is created under either model and given its id
+            foreach (var model in new[] { ConsistencyModel.Eventual, ConsistencyModel.Strong })
+                await WithModel(model, async () =>
+                {
+                    var created = new Entity("account") { ["name"] = Unique() };
+                    var createdId = await api.SaveNativeAsync(created);
+                    Assert.Equal((createdId, (string)created["name"]), (created.Id, NameOf(createdId)));
+                });
         }
 
         [Fact]

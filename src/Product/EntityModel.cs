@@ -26,6 +26,7 @@ namespace Renlerio.MSCrm.Core
             get
             {
                 if (string.IsNullOrEmpty(Value)) return Value;
+                if (Value == "usersettings") return "usersettingscollection"; // the platform's set name is no plural
                 if (Value.EndsWith("y") && Value.Length > 1 && "aeiou".IndexOf(Value[Value.Length - 2]) < 0)
                     return Value.Substring(0, Value.Length - 1) + "ies";
                 if (new[] { "s", "x", "z", "ch", "sh" }.Any(Value.EndsWith))

@@ -139,7 +139,7 @@ namespace Renlerio.MPC.Common.Network.WebClients
                 try
                 {
                     var context = new Context(plan.CorrelationId.ToString(), new Dictionary<string, object> { ["@@ExecutionPlan"] = plan });
-                    var response = await _options.Policy.ExecuteAsync((ctx, token) => sendAsync(plan, token), context, cancellationToken);
+                    using var response = await _options.Policy.ExecuteAsync((ctx, token) => sendAsync(plan, token), context, cancellationToken);
                     if (!plan.ExpectedCodes.Contains(response.StatusCode))
                     {
                         throw new HttpRequestException($"{plan.Method} {plan.Uri} answered {(int)response.StatusCode} {response.StatusCode}: {await response.Content.ReadAsStringAsync()}");

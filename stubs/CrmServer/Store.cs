@@ -56,6 +56,9 @@ sealed class Store
 		{
 			var key = e.LogicalName + "id";
 			var r = Need(e.LogicalName, e.Id != Guid.Empty ? e.Id : e.GetAttributeValue<Guid>(key));
+			// a lookup takes only a reference (or null), as the platform's typed attributes do
+			var wrong = e.Attributes.FirstOrDefault(kv => r.Get(kv.Key) is EntityReference && kv.Value is not (null or EntityReference)).Value;
+			if (wrong != null) throw Fault(-2147220989, "Incorrect attribute value type " + wrong.GetType().FullName);
 			foreach (var kv in e.Attributes) if (!kv.Key.Equals(key, StringComparison.OrdinalIgnoreCase)) r.A[kv.Key] = kv.Value;
 			r.A["modifiedon"] = Now(); r.A["modifiedby"] = new EntityReference("systemuser", caller);
 		}

@@ -26,7 +26,8 @@ sealed class WebApi
 	}
 	public void Stop() { try { l.Close(); } catch { } }
 
-	static string Plural(string n) => Regex.IsMatch(n, "[^aeiou]y$") ? n.Substring(0, n.Length - 1) + "ies" : Regex.IsMatch(n, "(s|x|z|ch|sh)$") ? n + "es" : n + "s";
+	// the platform's entity set names: the plural rule, but for user settings
+	static string Plural(string n) => n == "usersettings" ? "usersettingscollection" : Regex.IsMatch(n, "[^aeiou]y$") ? n.Substring(0, n.Length - 1) + "ies" : Regex.IsMatch(n, "(s|x|z|ch|sh)$") ? n + "es" : n + "s";
 
 	string Logical(string set) => S.Names.FirstOrDefault(n => Plural(n) == set)
 		?? new[] { Regex.Replace(set, "ies$", "y"), Regex.Replace(set, "es$", ""), Regex.Replace(set, "s$", "") }.FirstOrDefault(x => Plural(x) == set) ?? set;

@@ -61,7 +61,7 @@ namespace Renlerio.MSCrm.Core.Sdk.CrmPreview
 
         #region Private Methods
 
-        private static int Jitter => _random.Next(250, 1000);
+        private static int Jitter { get { lock (_random) return _random.Next(250, 1000); } }
 
         private static CircuitBreakerPolicy<HttpResponseMessage> CreateCircuitBreakerPolicy()
         {
@@ -557,7 +557,7 @@ namespace Renlerio.MSCrm.Core.Sdk.CrmPreview
         async Task<Guid> ICrmServiceProxy.SaveNativeAsync(object entity, CrmServiceProxyCallContext callContext, CancellationToken cancellationToken)
         {
             var nativeEntity = (Entity)entity;
-            var crmEntity = nativeEntity.ToCrmEntity().MakeWritable(x => x.GetTargetPropType());
+            var crmEntity = CrmEntity.CreateReadOnly(new CrmName(nativeEntity.LogicalName), nativeEntity.Id, nativeEntity.Attributes.Select(kvp => kvp.FromProp(nativeEntity.FormattedValues))).MakeWritable(x => x.GetTargetPropType());
 
             try
             {
@@ -610,6 +610,13 @@ namespace Renlerio.MSCrm.Core.Sdk.CrmPreview
                     case ConsistencyModel.Strong:
                         saveFn = async () =>
                         {
+                            if (crmEntity.IsNew)
+                            {
+                                var createPlan = new CreateExecutionPlan(new CreateOptions(crmEntity.ToEmptyCrmEntity()) { ImpersonatedUser = _userId });
+                                nativeEntity.Id = await createAsync(createPlan, crmEntity.Name, cancellationToken);
+                                crmEntity.UpdateId(nativeEntity.Id);
+                            }
+
                             var options = new UpsertOptions(crmEntity)
                             {
                                 ImpersonatedUser = _userId

@@ -92,6 +92,11 @@ namespace Renlerio.MSCrm.Core.Sdk.CrmPreview
         value = ((AliasedValue)value).Value;
       }
 
+      if (value == null)
+      {
+        return CrmProperty.FromSource(name, null, CrmPropType.String, null);
+      }
+
       var dataType = value.GetType();
 
       if (value is string)
@@ -209,7 +214,7 @@ namespace Renlerio.MSCrm.Core.Sdk.CrmPreview
           case CrmPropType.CrmGuid:
           return prop.Value;
           case CrmPropType.CrmMoney:
-          return new Money(((decimal?)prop.Value).GetValueOrDefault());
+          return prop.Value == null ? null : new Money((decimal)prop.Value);
           case CrmPropType.CrmPickList:
           case CrmPropType.CrmState:
           case CrmPropType.CrmStatus:

@@ -109,18 +109,18 @@ namespace Renlerio.MSCrm.Core.Sdk.CrmPreview
                 .Handle<CrmException>()
                 .WaitAndRetry(MSCrmSettings.SdkSettings.RetryLimit,
                     retryAttempt => TimeSpan.FromMilliseconds(Jitter + Math.Pow(retryAttempt, 2) * MSCrmSettings.SdkSettings.RetryDelayScale),
-                    (result, timeSpan, retryCount, context) => Log.WriteWarning($"Retry {retryCount} ({timeSpan.Milliseconds}ms) implemented by policy due to attempt failure."));
+                    (result, timeSpan, retryCount, context) => Log.WriteWarning($"Retry {retryCount} ({timeSpan.TotalMilliseconds}ms) implemented by policy due to attempt failure."));
 
             return MSCrmSettings.SdkSettings.ConcurrencyLimit > 0
                 ? Policy
                     .Handle<Polly.Bulkhead.BulkheadRejectedException>()
-                    .WaitAndRetryForever(retryAttempt => TimeSpan.FromMilliseconds(Jitter + Math.Pow(retryAttempt%5, 2)*MSCrmSettings.ApiSettings.ConcurrencyLimit))
+                    .WaitAndRetryForever(retryAttempt => TimeSpan.FromMilliseconds(Jitter + Math.Pow(retryAttempt%5, 2)*MSCrmSettings.SdkSettings.RetryDelayScale))
                     .Wrap(Policy.Bulkhead(MSCrmSettings.SdkSettings.ConcurrencyLimit))
                     .Wrap(sdkPolicy)
                 : (Policy<object>)sdkPolicy;
         }
 
-        private static int Jitter => _random.Next(250, 1000);
+        private static int Jitter { get { lock (_random) return _random.Next(250, 1000); } }
 
         #endregion Private Static Methods
 
@@ -346,6 +346,7 @@ namespace Renlerio.MSCrm.Core.Sdk.CrmPreview
                         catch when (isNew && id != Guid.Empty)
                         {
                             ((ICrmServiceProxy)this).Delete(entity.GetIdentifier());
+                            entity.UpdateId(Guid.Empty);
                             throw;
                         }
                     };
@@ -438,6 +439,7 @@ namespace Renlerio.MSCrm.Core.Sdk.CrmPreview
                         catch when (isNew && id != Guid.Empty)
                         {
                             ((ICrmServiceProxy)this).Delete(e.ToCrmEntityIdentifier());
+                            e.Id = Guid.Empty;
                             throw;
                         }
                     };

@@ -364,7 +364,7 @@ namespace Renlerio.MSCrm.Core.Sdk.CrmPreview
             result = TimeZoneInfo.Local;
          }
 
-         return result;
+         return result ?? TimeZoneInfo.Local;
       }
 
       private TimeZoneInfo getTimeZone(string standardName)
@@ -402,7 +402,7 @@ namespace Renlerio.MSCrm.Core.Sdk.CrmPreview
                   string linkEntityAlias = parts[0];
                   string columnName = parts[1];
 
-                  var linkEntity = expression.LinkEntities.FirstOrDefault(e => e.EntityAlias == linkEntityAlias);
+                  var linkEntity = findLinkEntity(expression.LinkEntities, linkEntityAlias);
                   if (linkEntity != null)
                   {
                      linkEntity.Orders.Add(new OrderExpression(columnName, getFetchOrder(order.Direction)));

@@ -21,12 +21,12 @@ namespace Renlerio.MSCrm.Core.Sdk.CrmPreview
 
         public void Dispose()
         {
-            return;
+            _svc?.Dispose();
         }
 
         public MSCrmVersion CrmVersion
         {
-            get { return MSCrmVersion.Crm2011; }
+            get { return MSCrmVersion.Preview; }
         }
 
         ICrmIdentifier ICrmProxyBase.CrmIdentifier

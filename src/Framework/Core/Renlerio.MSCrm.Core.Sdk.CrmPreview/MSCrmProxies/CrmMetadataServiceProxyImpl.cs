@@ -25,12 +25,12 @@ namespace Renlerio.MSCrm.Core.Sdk.CrmPreview
 
         public void Dispose()
         {
-            return;
+            _svc?.Dispose();
         }
 
         MSCrmVersion ICrmProxyBase.CrmVersion
         {
-            get { return MSCrmVersion.Crm2011; }
+            get { return _crmId.CrmVersion; }
         }
 
         ICrmIdentifier ICrmProxyBase.CrmIdentifier
@@ -60,6 +60,7 @@ namespace Renlerio.MSCrm.Core.Sdk.CrmPreview
             catch (Exception ex)
             {
                 CrmLog.LogException(ex, "Unable to execute the metadata service request in MSCRM", request.GetType().FullName);
+                throw;
             }
 
             return result;
