@@ -122,7 +122,7 @@ namespace Renlerio.MSCrm.Core.Sdk.CrmPreview
         async private static Task<Guid> invokeActionAsync(Func<Task<Guid>> fn, CrmName targetEntityName,
                                                         [CallerMemberName] string callingMethodName = "")
         {
-            if (ExpSettings.Diagnostics.Level >= 2)
+            if (ExpSettings.Diagnostics.Level >= DiagnosticsLevel.Detail)
             {
                 var sw = System.Diagnostics.Stopwatch.StartNew();
                 var result = await fn();
@@ -138,7 +138,7 @@ namespace Renlerio.MSCrm.Core.Sdk.CrmPreview
         private async static Task invokeActionAsync(Func<Task> fn, CrmName targetEntityName,
                                                     [CallerMemberName] string callingMethodName = "")
         {
-            if (ExpSettings.Diagnostics.Level >= 2)
+            if (ExpSettings.Diagnostics.Level >= DiagnosticsLevel.Detail)
             {
                 var sw = System.Diagnostics.Stopwatch.StartNew();
                 await fn();
@@ -238,7 +238,7 @@ namespace Renlerio.MSCrm.Core.Sdk.CrmPreview
             try
             {
                 // trace the request.
-                if (callContext != null && callContext.DiagnosticLoggingLevel > 0)
+                if (callContext != null && callContext.DiagnosticLoggingLevel > LoggingLevel.None)
                 {
                     Log.WriteDiagIf(CallContext.LogLevel.Verbose,
                                        () =>
@@ -327,7 +327,7 @@ namespace Renlerio.MSCrm.Core.Sdk.CrmPreview
             try
             {
                 // trace the request.
-                if (callContext != null && callContext.DiagnosticLoggingLevel > 0)
+                if (callContext != null && callContext.DiagnosticLoggingLevel > LoggingLevel.None)
                 {
                     Log.WriteDiagIf(CallContext.LogLevel.Usage,
                                        () =>
@@ -432,7 +432,7 @@ namespace Renlerio.MSCrm.Core.Sdk.CrmPreview
                     throw new ArgumentException("Unable to save a readonly CrmEntity; a new instance must be created.");
 
                 // trace the request.
-                if (callContext != null && callContext.DiagnosticLoggingLevel > 0)
+                if (callContext != null && callContext.DiagnosticLoggingLevel > LoggingLevel.None)
                 {
                     Log.WriteDiagIf(CallContext.LogLevel.Verbose,
                                        () =>
@@ -496,13 +496,13 @@ namespace Renlerio.MSCrm.Core.Sdk.CrmPreview
                                     entity.UpdateId(assignedId);
                                 }
 
-                                var options2 = new UpsertOptions(entity)
+                                var upsertOptions = new UpsertOptions(entity)
                                 {
                                     ImpersonatedUser = _userId
                                 };
-                                var plan2 = new UpsertExecutionPlan(options2);
+                                var upsertPlan = new UpsertExecutionPlan(upsertOptions);
 
-                                await upsertAsync(plan2, entity.Name, cancellationToken);
+                                await upsertAsync(upsertPlan, entity.Name, cancellationToken);
                                 return entity.Id;
                             }
                             catch when (isNew && assignedId != Guid.Empty)
@@ -562,7 +562,7 @@ namespace Renlerio.MSCrm.Core.Sdk.CrmPreview
             try
             {
                 // trace the request.
-                if (callContext != null && callContext.DiagnosticLoggingLevel > 0)
+                if (callContext != null && callContext.DiagnosticLoggingLevel > LoggingLevel.None)
                 {
                     Log.WriteDiagIf(CallContext.LogLevel.Verbose,
                                        () =>
