@@ -123,8 +123,8 @@ namespace Renlerio.MSCrm.Core.Sdk.CrmPreview.Sys
 			config.RelatedEntites.Add(configChunkRelatedSet);
 
 			//save
-			var sr1 = CrmEntityDataEngine.SaveEntity(proxy,null, config);
-			if (!sr1.Success) {
+			var saveResult = CrmEntityDataEngine.SaveEntity(proxy,null, config);
+			if (!saveResult.Success) {
 				throw new Exception("Failed to save configuration entity to CRM.");
 			}
 
@@ -188,18 +188,17 @@ namespace Renlerio.MSCrm.Core.Sdk.CrmPreview.Sys
 				throw new ArgumentException("Configured entity (" + (string)configuredEntityName + ", " + configuredEntityId.ToString("B") + ") could not be found.");
 			}
 
-			var typedent = resultset.Entities[0].ToCrmEntity();
+			var configuredEntity = resultset.Entities[0].ToCrmEntity();
 
-			return typedent.GetOwner("ownerid");
+			return configuredEntity.GetOwner("ownerid");
 		}
 
 		private static FetchExpression getConfigurationsQuery(String entityMapFieldName, Guid entityId)
 		{
-			var sql = Resources.GetConfigurationHeader_FetchXML.Replace("{MAP_FIELD_NAME}", entityMapFieldName)
+			var fetchXml = Resources.GetConfigurationHeader_FetchXML.Replace("{MAP_FIELD_NAME}", entityMapFieldName)
 				.Replace("{ENTITY_ID}", entityId.ToString());
 
-			var query = new FetchExpression(sql);
-			return query;
+			return new FetchExpression(fetchXml);
 		}
 
 		private static QueryExpression getConfigurationIdentifiersQuery(String entityMapFieldName, Guid entityId, String exceptConfigId=null)
@@ -234,8 +233,7 @@ namespace Renlerio.MSCrm.Core.Sdk.CrmPreview.Sys
 			if (prevConfig == null)
 				return 1;
 
-			int revision = prevConfig.Header.GetInt("exp_revisionnumber", 0).Value + 1;
-			return revision;
+			return prevConfig.Header.GetInt("exp_revisionnumber", 0).Value + 1;
 		}
 
 
@@ -262,16 +260,16 @@ namespace Renlerio.MSCrm.Core.Sdk.CrmPreview.Sys
 					headers.Add(ent.Id, newRetOb);
 				}
 
-				var allofit = headers[ent.Id];
+				var configResult = headers[ent.Id];
 				if (ent.Contains("exp_configurationchunk.exp_chunkdata")) {
-					var analiasvalue = (AliasedValue)ent["exp_configurationchunk.exp_chunkdata"];
-					string data = (string)analiasvalue.Value;
+					var chunkDataValue = (AliasedValue)ent["exp_configurationchunk.exp_chunkdata"];
+					string data = (string)chunkDataValue.Value;
 
 					if (ent.Contains("exp_configurationchunk.exp_seqno")) {
-						var seqalias = (AliasedValue)ent["exp_configurationchunk.exp_seqno"];
-						var seq = (int)seqalias.Value;
-						allofit.Chunks[seq] = data;
-						allofit.ActualChunkCount += 1;
+						var seqNoValue = (AliasedValue)ent["exp_configurationchunk.exp_seqno"];
+						var seq = (int)seqNoValue.Value;
+						configResult.Chunks[seq] = data;
+						configResult.ActualChunkCount += 1;
 					}else {
 						CrmLog.LogText("Unexpected result; encountered a configuration chunk with no sequence number");
 					}
@@ -279,9 +277,9 @@ namespace Renlerio.MSCrm.Core.Sdk.CrmPreview.Sys
 				}
 
 				//determine if we have all the chunks
-				if (allofit.Header.GetInt("exp_chunkcount") == allofit.ActualChunkCount) {
-					allofit.RawConfiguration = String.Join("", allofit.Chunks);
-					retOb = allofit;
+				if (configResult.Header.GetInt("exp_chunkcount") == configResult.ActualChunkCount) {
+					configResult.RawConfiguration = String.Join("", configResult.Chunks);
+					retOb = configResult;
 					break;
 				}
 			}
@@ -299,8 +297,7 @@ namespace Renlerio.MSCrm.Core.Sdk.CrmPreview.Sys
 			var query = getConfigurationIdentifiersQuery(parentReference, entityId, exceptConfigId);
 
 			var result = (EntityCollection)proxy.QueryNative(query);
-			var retList = new List<CrmEntity>(result.Entities.Select(e => e.ToCrmEntity()));
-			return retList;
+			return new List<CrmEntity>(result.Entities.Select(e => e.ToCrmEntity()));
 		}
 
 

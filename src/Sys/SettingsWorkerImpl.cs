@@ -23,11 +23,11 @@ namespace Renlerio.MSCrm.Core.Sdk.CrmPreview.Sys
 
 			var rs = (EntityCollection)proxy.QueryNative(query);
 			foreach (var ent in rs.Entities) {
-				Guid regId = (Guid)ent.Id;
-				string setName = (string)ent["exp_name"];
+				Guid settingId = ent.Id;
+				string settingName = (string)ent["exp_name"];
 				string val = ent.Contains("exp_value") ? (string)ent["exp_value"] : String.Empty;
 
-				var newSetting = new Setting(regId, setName, val);
+				var newSetting = new Setting(settingId, settingName, val);
 				retVal.Add(newSetting);
 			}
 

@@ -23,12 +23,12 @@ namespace Renlerio.MSCrm.Core.Sdk.CrmPreview.Sys
 			if (user.HasRole(securityRoleId))
 				return;
 
-			var assRequest = new AssociateRequest {
+			var associateRequest = new AssociateRequest {
 				Target = new EntityReference((string)CrmName.systemuser, user.UserId),
 				Relationship = new Relationship("systemuserroles_association"),
 				RelatedEntities = new EntityReferenceCollection { new EntityReference("role", securityRoleId) }
 			};
-			var assResponse = proxy.Execute(assRequest);
+			proxy.Execute(associateRequest);
 		}
 
 		void ISystemUserWorker.DisassociateUserFromSecurityRole(ICrmServiceProxy proxy, CrmWhoAmI user, Guid securityRoleId)
@@ -45,12 +45,12 @@ namespace Renlerio.MSCrm.Core.Sdk.CrmPreview.Sys
 			if (!user.HasRole(securityRoleId))
 				return;
 
-			var assRequest = new DisassociateRequest {
+			var disassociateRequest = new DisassociateRequest {
 				Target = new EntityReference((string)CrmName.systemuser, user.UserId),
 				Relationship = new Relationship("systemuserroles_association"),
 				RelatedEntities = new EntityReferenceCollection { new EntityReference("role", securityRoleId) }
 			};
-			var assResponse = proxy.Execute(assRequest);
+			proxy.Execute(disassociateRequest);
 		}
 
 	}
