@@ -36,72 +36,72 @@ namespace Renlerio.MSCrm.Core.Sdk.CrmPreview {
                 }
                 else
                 {
-                    request.Parameters = getRequestParamters(src);
+                    request.Parameters = getRequestParameters(src);
                 }                
             }
 
             return request;
         }
 
-        private static Microsoft.Xrm.Sdk.ParameterCollection getRequestParamters(CrmRequest src)
+        private static Microsoft.Xrm.Sdk.ParameterCollection getRequestParameters(CrmRequest src)
         {
-            Microsoft.Xrm.Sdk.ParameterCollection isp = new Microsoft.Xrm.Sdk.ParameterCollection();
+            Microsoft.Xrm.Sdk.ParameterCollection parameters = new Microsoft.Xrm.Sdk.ParameterCollection();
 
             foreach (var prop in src.EnumProperties())
             {
                 if (prop.Value is CrmProperty)
                 {
                     CrmProperty cp = prop.Value as CrmProperty;
-                    isp.Add(prop.Key, cp.ToProp());
+                    parameters.Add(prop.Key, cp.ToProp());
                 }
                 else
                 {
-                    isp.Add(prop);
+                    parameters.Add(prop);
                 }
             }
-            return isp;
+            return parameters;
         }
 
 
         private static Microsoft.Xrm.Sdk.ParameterCollection getCreateOrUpdateParams(CrmRequest src)
         {
-            Microsoft.Xrm.Sdk.ParameterCollection isp = new Microsoft.Xrm.Sdk.ParameterCollection();
+            Microsoft.Xrm.Sdk.ParameterCollection parameters = new Microsoft.Xrm.Sdk.ParameterCollection();
 
             foreach (var prop in src.EnumProperties())
             {
                     if (prop.Value is CrmEntity && prop.Key.ToUpperInvariant()=="TARGET")
                     {
-                        CrmEntity cp = (CrmEntity)prop.Value;
-                    isp.Add("Target", cp.ToEntity());
+                        CrmEntity target = (CrmEntity)prop.Value;
+                    parameters.Add("Target", target.ToEntity());
                 }
                     else
                     {
-                        isp.Add(prop);
+                        parameters.Add(prop);
                     }
                 
             }
-            return isp;
+            return parameters;
 
         }
 
         private static Microsoft.Xrm.Sdk.ParameterCollection getDeleteParams(CrmRequest src)
         {
-            Microsoft.Xrm.Sdk.ParameterCollection isp = new Microsoft.Xrm.Sdk.ParameterCollection();
+            Microsoft.Xrm.Sdk.ParameterCollection parameters = new Microsoft.Xrm.Sdk.ParameterCollection();
 
             foreach (var prop in src.EnumProperties())
             {
                     if (prop.Value is CrmEntity && prop.Key.ToUpperInvariant() == "TARGET")
                     {
-                        CrmEntity cp = (CrmEntity)prop.Value;
-                    isp.Add("Target", new Microsoft.Xrm.Sdk.EntityReference(cp.Name,cp.Id));
+                        CrmEntity target = (CrmEntity)prop.Value;
+                    parameters.Add("Target", new Microsoft.Xrm.Sdk.EntityReference(target.Name,target.Id));
                 }
                     else
                     {
-                        isp.Add(prop);
+                        parameters.Add(prop);
                     }
                 
             }
-            return isp;
+            return parameters;
         }
 
 

@@ -151,7 +151,7 @@ namespace Renlerio.MSCrm.Core.Sdk.CrmPreview
             }
             else
             {
-                retVal = fn(); ;
+                retVal = fn();
             }
 
 
@@ -198,7 +198,7 @@ namespace Renlerio.MSCrm.Core.Sdk.CrmPreview
             }
             else
             {
-                retVal = fn(); ;
+                retVal = fn();
             }
 
             return retVal;
@@ -929,9 +929,9 @@ namespace Renlerio.MSCrm.Core.Sdk.CrmPreview
 
                 return sysUsers.Entities[0].GetAttributeValue<Guid>("systemuserid");
             }
-            else if (identificationMode is ExplicitUserMode xium)
+            else if (identificationMode is ExplicitUserMode explicitUserMode)
             {
-                return xium.UserId;
+                return explicitUserMode.UserId;
             }
             else
             {

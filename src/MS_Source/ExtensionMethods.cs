@@ -224,14 +224,14 @@ namespace Renlerio.MSCrm.Core.Sdk.CrmPreview
           var multiSelect = prop.Value as CrmMultiSelect;
           var value = multiSelect == null
                       ? null
-                      : multiSelect.Values.Select(value1 => new OptionSetValue(value1)).ToList();
+                      : multiSelect.Values.Select(optionValue => new OptionSetValue(optionValue)).ToList();
           return new OptionSetValueCollection(value);
           case CrmPropType.CrmEntity:
           case CrmPropType.CrmCustomer:
           case CrmPropType.CrmLookupEntity:
           case CrmPropType.CrmOwner:
-          var crmEntity = (CrmEntityIdentifier)prop.Value;
-          return crmEntity.HasId == false ? null : new EntityReference(crmEntity.LogicalName, crmEntity.Id);
+          var entityIdentifier = (CrmEntityIdentifier)prop.Value;
+          return entityIdentifier.HasId == false ? null : new EntityReference(entityIdentifier.LogicalName, entityIdentifier.Id);
           case CrmPropType.CrmBooleanManaged:
           var boolManagedProp = (CrmBooleanManagedProperty)prop.Value;
           var ctor = typeof(BooleanManagedProperty)

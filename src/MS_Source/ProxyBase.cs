@@ -116,31 +116,31 @@ namespace Renlerio.MSCrm.Core.Sdk.CrmPreview
         () =>
           $"CRM proxy creation.\r\nService type:        {typeof(TService).FullName}\r\nAuthentication type: {serviceManagement.AuthenticationType}");
 
-      TProxy orgSvcProxy;
+      TProxy serviceProxy;
 
       switch (serviceManagement.AuthenticationType)
       {
         case AuthenticationProviderType.None:
         case AuthenticationProviderType.ActiveDirectory:
-          orgSvcProxy = typeof(TProxy).GetConstructor(new Type[] { typeof(IServiceManagement<TService>), typeof(ClientCredentials) })
+          serviceProxy = typeof(TProxy).GetConstructor(new Type[] { typeof(IServiceManagement<TService>), typeof(ClientCredentials) })
                         ?.Invoke(new object[] { serviceManagement, authCredentials.ClientCredentials }) as TProxy;
           break;
         default:
           var authResponse = serviceManagement.Authenticate(authCredentials);
           var securityTokenResponse = authResponse.SecurityTokenResponse;
 
-          orgSvcProxy = typeof(TProxy).GetConstructor(
+          serviceProxy = typeof(TProxy).GetConstructor(
             new Type[] { typeof(IServiceManagement<TService>), typeof(SecurityTokenResponse) })
                         ?.Invoke(new object[] { serviceManagement, securityTokenResponse }) as TProxy;
           break;
       }
 
-      if (orgSvcProxy == null)
+      if (serviceProxy == null)
       {
         Log.WriteError($"Unable to resolve .ctor; {serviceManagement.AuthenticationType}");
       }
 
-      return orgSvcProxy;
+      return serviceProxy;
     }
 
     private ClientCredentials getDeviceCreds()
